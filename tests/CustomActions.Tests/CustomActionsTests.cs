@@ -64,12 +64,11 @@ namespace Selnedor.MsiInstaller.Tests
         }
 
         [Theory]
-        [InlineData("other-account other@example.com", "Expected ContextType to be a Domain")]
-        [InlineData("", "No Email found")]
-        public void GetActiveDirectoryEmail_FailsForALocalAccountOrOneWithoutEmail(string otherLine, string reason)
+        [InlineData(false, "Expected ContextType to be a Domain")]
+        [InlineData(true, "No Email found")]
+        public void GetActiveDirectoryEmail_FailsForALocalAccountOrOneWithoutEmail(bool listedWithoutEmail, string reason)
         {
-            string line = otherLine == "" ? Environment.UserName : otherLine;
-            File.WriteAllText(root + "ad.txt", line + "\n");
+            File.WriteAllText(root + "ad.txt", (listedWithoutEmail ? Environment.UserName : "other-account other@example.com") + "\n");
             Environment.SetEnvironmentVariable("AD_DIRECTORY", root + "ad.txt");
             var session = new Session { ["BZGROUPID"] = "group1", ["BZGROUPTOKEN"] = "secret-token" };
 
