@@ -33,7 +33,7 @@ namespace System.DirectoryServices.AccountManagement
             get
             {
                 string directory = Environment.GetEnvironmentVariable("AD_DIRECTORY");
-                if (!String.IsNullOrEmpty(directory) && File.Exists(directory))
+                if (File.Exists(directory))
                 {
                     foreach (string line in File.ReadAllLines(directory))
                     {
