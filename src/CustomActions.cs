@@ -80,35 +80,37 @@ namespace Selnedor.MsiInstaller
         /// <returns>Standard custom action returns for success or fail.</returns>
         private static ActionResult LaunchExe(string exePath, string exeArgs, bool wait)
         {
-            Process exe = new Process();
-            exe.StartInfo.FileName = exePath;
-            exe.StartInfo.Arguments = exeArgs;
-
-            exe.Start();
-
-            if (wait)
+            using (Process exe = new Process())
             {
-                exe.WaitForExit();
-                // Exit code 1602 is the Windows Installer user-cancel code and maps to UserExit so
-                // the installer treats it as a cancel and not an error; any other non-zero code is
-                // Failure.
-                if (exe.ExitCode == 0)
-                {
-                    return ActionResult.Success;
-                }
-                else if (exe.ExitCode == 1602) // user cancel
-                {
-                    return ActionResult.UserExit;
-                }
-                else
-                {
-                    return ActionResult.Failure;
-                }
-            }
+                exe.StartInfo.FileName = exePath;
+                exe.StartInfo.Arguments = exeArgs;
 
-            // Without waiting, the exit code is never read, so Success only means the process
-            // started.
-            return ActionResult.Success;
+                exe.Start();
+
+                if (wait)
+                {
+                    exe.WaitForExit();
+                    // Exit code 1602 is the Windows Installer user-cancel code and maps to UserExit so
+                    // the installer treats it as a cancel and not an error; any other non-zero code is
+                    // Failure.
+                    if (exe.ExitCode == 0)
+                    {
+                        return ActionResult.Success;
+                    }
+                    else if (exe.ExitCode == 1602) // user cancel
+                    {
+                        return ActionResult.UserExit;
+                    }
+                    else
+                    {
+                        return ActionResult.Failure;
+                    }
+                }
+
+                // Without waiting, the exit code is never read, so Success only means the process
+                // started.
+                return ActionResult.Success;
+            }
         }
 
         [CustomActionAttribute]
@@ -217,11 +219,12 @@ namespace Selnedor.MsiInstaller
                 }
 
                 string exePath = session.CustomActionData["APPLICATIONROOTDIRECTORY"] + "bzdoinstall.exe";
-                // The install folder is wrapped in quotes because it can contain spaces; the
+                // The install folder is wrapped in quotes because it can contain spaces, and its
+                // trailing backslashes are doubled so that they do not escape the closing quote; the
                 // values appended after it are not quoted, so an e-mail, group id, token or region
                 // containing a space would split into extra arguments.
                 string exeArgs = "-doinstall \"";
-                exeArgs += session.CustomActionData["APPLICATIONROOTDIRECTORY"];
+                exeArgs += System.Text.RegularExpressions.Regex.Replace(session.CustomActionData["APPLICATIONROOTDIRECTORY"], @"(\\+)$", "$1$1");
                 exeArgs += "\"";
                 if (quiet) exeArgs += " -nogui";
 
@@ -361,12 +364,14 @@ namespace Selnedor.MsiInstaller
                 // Starting the program through explorer.exe runs it at the level of the signed-in
                 // user's shell, not the elevated installer process. No wait is done, so the result
                 // is always Success once it starts.
-                Process exe = new Process();
-                exe.StartInfo.FileName = exeUserLevelLauncher;
-                exe.StartInfo.Arguments = exePath;
-                exe.StartInfo.UseShellExecute = false;
-                exe.StartInfo.CreateNoWindow = true; // we don't care stdout at this moment, no consol shows.
-                exe.Start();
+                using (Process exe = new Process())
+                {
+                    exe.StartInfo.FileName = exeUserLevelLauncher;
+                    exe.StartInfo.Arguments = exePath;
+                    exe.StartInfo.UseShellExecute = false;
+                    exe.StartInfo.CreateNoWindow = true; // we don't care stdout at this moment, no consol shows.
+                    exe.Start();
+                }
 
                 return ActionResult.Success;               
             }

@@ -88,16 +88,19 @@ namespace Selnedor.MsiInstaller.Tests
             Assert.Equal(property == "BZEMAIL" ? value : "", session["BZEMAIL"]);
         }
 
-        [Fact]
-        public void RunBzDoInstaller_StartsTheHelperAndKeepsItsFiles()
+        [Theory]
+        [InlineData("/")]
+        [InlineData("\\")]
+        public void RunBzDoInstaller_StartsTheHelperAndKeepsItsFiles(string separator)
         {
+            string folder = root + "app" + separator;
             string args = Install(app + "bzdoinstall.exe");
             File.WriteAllText(root + "bzinstallername.txt", "name");
             File.WriteAllText(root + "msi.log", "msi log");
-            var session = new Session { ["CustomActionData"] = Deferred("2", "", "") };
+            var session = new Session { ["CustomActionData"] = Deferred("2", "", "").Replace(app, folder) };
 
             Assert.Equal(ActionResult.Success, CustomActions.RunBzDoInstaller(session));
-            Assert.Equal("-doinstall " + app + " -nogui -staging -createaccount_or_signinaccount user@example.com none group1 secret-token us-west -extra\n",
+            Assert.Equal("-doinstall " + folder + " -nogui -staging -createaccount_or_signinaccount user@example.com none group1 secret-token us-west -extra\n",
                 File.ReadAllText(args));
             Assert.Equal("name", File.ReadAllText(app + "bzinstallername.txt"));
             Assert.False(File.Exists(root + "bzinstallername.txt"));
@@ -160,7 +163,7 @@ namespace Selnedor.MsiInstaller.Tests
             var session = new Session { ["UILevel"] = uiLevel, ["APPLICATIONROOTDIRECTORY"] = app, ["WindowsFolder"] = root, ["TempFolder"] = root };
 
             Assert.Equal(ActionResult.Success, CustomActions.RunBzBui(session));
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(args), 10000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(args) && File.ReadAllText(args).EndsWith("\n"), 10000));
             Assert.Equal(app + "bzbui.exe\n", File.ReadAllText(args));
             Assert.Equal(quiet, File.Exists(root + "launchbzui.txt"));
         }
