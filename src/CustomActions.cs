@@ -194,7 +194,7 @@ namespace Selnedor.MsiInstaller
                 // folder does not already hold one, so an existing copy is kept on reinstall.
                 string bzinstallernameSrc = System.IO.Path.GetDirectoryName(session.CustomActionData["OriginalDatabase"]) + "\\bzinstallername.txt";
                 string bzinstallernameDst = session.CustomActionData["APPLICATIONROOTDIRECTORY"] + "bzinstallername.txt";
-                Boolean bWrittenBzCustomDat = false;
+                Boolean bWrittenBzInstallerName = false;
 
                 session.Log("##### bzinstallernameSrc=" + bzinstallernameSrc);
                 session.Log("##### bzinstallernameDst=" + bzinstallernameDst);
@@ -204,7 +204,7 @@ namespace Selnedor.MsiInstaller
                     System.IO.File.Copy(bzinstallernameSrc, bzinstallernameDst);
                     // Records that this run made the copy, so only a copy made here is removed if
                     // the helper fails.
-                    bWrittenBzCustomDat = true;
+                    bWrittenBzInstallerName = true;
                 }
 
                 // This parse runs after the name file copy, so a bad UILevel can leave that copy
@@ -288,7 +288,7 @@ namespace Selnedor.MsiInstaller
                 {
                     // On failure or cancel, the copied name file is removed only if this run wrote
                     // it.
-                    if (bWrittenBzCustomDat && System.IO.File.Exists(bzinstallernameDst))
+                    if (bWrittenBzInstallerName && System.IO.File.Exists(bzinstallernameDst))
                     {
                         session.Log("##### bzinstallernameDst delete");
                         System.IO.File.Delete(bzinstallernameDst);
