@@ -394,8 +394,7 @@ namespace Selnedor.MsiInstaller
         /// <param name="ex">The exception to log.</param>
         private static void HandleException(Session session, Exception ex)
         {
-            string exMessage = "Error: Exception during custom action execution:" + ex.ToString();
-            session.Log(exMessage);
+            session.Log("Error: Exception during custom action execution:" + ex.ToString());
         }
 
         /// <summary>
